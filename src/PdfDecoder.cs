@@ -111,9 +111,9 @@ namespace DRARITEC.ImageMan.Codecs
 			long oldPosition = stream.Position;
 			stream.Read(data, 0, 250);
 
-			// The loop stops at 246 so that pos+3 reaches at most index 249 and stays inside the
+			// The loop runs up to 246 so that pos+3 reaches at most index 249 and stays inside the
 			// 250-byte buffer.
-			for(pos=0;pos<246;pos++)
+			for(pos=0;pos<247;pos++)
 			{
 				if(data[pos]==0x25 &&
 					data[pos+1]==0x50 &&
@@ -534,7 +534,7 @@ namespace DRARITEC.ImageMan.Codecs
 		protected void UnLoadFPDF()
 		{
 			// The page is closed before its document, and the load block is freed last because the
-			// document was opened on it.
+			// document was opened on it. The next page count or load opens the document again.
 			if( (void*)IntPtr.Zero!=_pdfPage)
 				global::PInvoke.NativeMethods.FPDF_ClosePage((System.IntPtr)_pdfPage);
 			_pdfPage= (void*)IntPtr.Zero;
@@ -542,6 +542,7 @@ namespace DRARITEC.ImageMan.Codecs
 			if((void*)IntPtr.Zero!=_pdfHandle)
 				global::PInvoke.NativeMethods.FPDF_CloseDocument((System.IntPtr)_pdfHandle);
 			_pdfHandle = (void*)IntPtr.Zero;
+			_loaded = false;
 
             if (pstatusp != IntPtr.Zero)
 		    {
