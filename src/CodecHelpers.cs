@@ -19,7 +19,7 @@ namespace DRARITEC.ImageMan.Codecs
 		{
 			string text = string.Format(format, typeof(CodecHelpers).Assembly.GetName().Version);
 			int[] pixels = new int[image.Width * image.Height];
-			using(Bitmap bitmap = new Bitmap(image.Width, image.Height, System.Drawing.Imaging.PixelFormat.Format32bppArgb))
+			using(Bitmap bitmap = new Bitmap(image.Width, image.Height))
 			{
 				using(Graphics graphics = Graphics.FromImage(bitmap))
 				using(Font font = new Font(FontFamily.GenericSansSerif, 100f, GraphicsUnit.Pixel))
