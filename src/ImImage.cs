@@ -151,12 +151,12 @@ namespace DRARITEC.ImageMan
 			{
 				for(int x = 0; x < Width; x++)
 				{
-					Color color = GetPixel(x, y);
+					int argb = GetPixel(x, y).ToArgb();
 					int index;
-					if(!nearest.TryGetValue(color.ToArgb(), out index))
+					if(!nearest.TryGetValue(argb, out index))
 					{
-						index = palette.NearestIndex(color);
-						nearest[color.ToArgb()] = index;
+						index = palette.NearestIndex(Color.FromArgb(argb));
+						nearest[argb] = index;
 					}
 					retVal.SetValue(x, y, index);
 				}
