@@ -42,7 +42,10 @@ namespace DRARITEC.ImageMan
 		{
 			_colors = new Color[count];
 			for(int i = 0; i < count; i++)
-				_colors[i] = Color.FromArgb(i * 255 / (count - 1), i * 255 / (count - 1), i * 255 / (count - 1));
+			{
+				int gray = i * 255 / (count - 1);
+				_colors[i] = Color.FromArgb(gray, gray, gray);
+			}
 		}
 
 		public ImPalette(Color[] colors)
