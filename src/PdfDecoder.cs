@@ -562,7 +562,7 @@ namespace DRARITEC.ImageMan.Codecs
 
         /// <summary>
         /// Called by the native library to read size bytes at an absolute offset into pBuf. A zero
-        /// size copies nothing, and every call reports success.
+        /// size copies nothing. A call reports failure when the stream ends before size bytes.
         /// </summary>
         private int LoadDataFromStream(IntPtr param, uint position, IntPtr pBuf, uint size)
         {
@@ -574,8 +574,16 @@ namespace DRARITEC.ImageMan.Codecs
                 _stream.Seek((long)position, SeekOrigin.Begin);
                 buffer = new byte[(int)size];
                 int read = _stream.Read(buffer, 0, (int)size);
+                int count = read;
+                while (count > 0 && read < (int)size)
+                {
+                    count = _stream.Read(buffer, read, (int)size - read);
+                    read += count;
+                }
                 Marshal.Copy(buffer, 0, pBuf, (int)size);
                 buffer = null;
+                if (read < (int)size)
+                    return (0);
             }
             return (1);
         }
