@@ -574,12 +574,6 @@ namespace DRARITEC.ImageMan.Codecs
                 _stream.Seek((long)position, SeekOrigin.Begin);
                 buffer = new byte[(int)size];
                 int read = _stream.Read(buffer, 0, (int)size);
-                int count = read;
-                while (count > 0 && read < (int)size)
-                {
-                    count = _stream.Read(buffer, read, (int)size - read);
-                    read += count;
-                }
                 Marshal.Copy(buffer, 0, pBuf, (int)size);
                 buffer = null;
                 if (read < (int)size)

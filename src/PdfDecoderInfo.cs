@@ -44,13 +44,7 @@ namespace DRARITEC.ImageMan.Codecs
 			long oldPosition = _stream.Position;
 			byte[] data = new byte[_stream.Length];
 			_stream.Position = 0;
-			int read = 0;
-			int count = 1;
-			while(count > 0 && read < data.Length)
-			{
-				count = _stream.Read(data, read, data.Length - read);
-				read += count;
-			}
+			_stream.Read(data, 0, data.Length);
 			_stream.Position = oldPosition;
 			string text = Encoding.GetEncoding(28591).GetString(data);
 
