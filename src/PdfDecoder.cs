@@ -26,7 +26,7 @@ namespace DRARITEC.ImageMan.Codecs
 		private int                 _dpi;
 		private bool                _pageDirty;
 		private bool				_loadImImageAtOriginalColorDepth;
-		private ArrayList			_pDFColorInformation;
+		private ArrayList			_pdfColorInformation;
 		#endregion
 		#region Constructor and Dispose
 		public PdfDecoder():base()
@@ -41,9 +41,9 @@ namespace DRARITEC.ImageMan.Codecs
 			_colorDepth = PdfColorDepth.PdfGray;
             _dpi = 200;
 			_loadImImageAtOriginalColorDepth = true;
-			_pDFColorInformation = null;
+			_pdfColorInformation = null;
 
-			pstatusp = IntPtr.Zero;
+			_loadBlock = IntPtr.Zero;
 		}
 
         private void ReleaseResources()
@@ -138,7 +138,7 @@ namespace DRARITEC.ImageMan.Codecs
 			ImImage retVal=null;
 			void	*hDC = null;
 			ImageInfo info = null;
-			PDFColorInformation	pDC = null;
+			PDFColorInformation	colorInfo = null;
 
 			info = this.GetImageInfo();
 			if(_stream==null)
@@ -153,12 +153,12 @@ namespace DRARITEC.ImageMan.Codecs
 				// parsed color list. Any other page uses the generic path below.
 				if(	_loadImImageAtOriginalColorDepth && 
 					_page>=0 && 
-					_pDFColorInformation!=null &&
-					_page < _pDFColorInformation.Count)
+					_pdfColorInformation!=null &&
+					_page < _pdfColorInformation.Count)
 				{
-					pDC = (PDFColorInformation)_pDFColorInformation[_page];
+					colorInfo = (PDFColorInformation)_pdfColorInformation[_page];
 					// determine the number of bytes that compose this particular image pixel
-					switch(pDC._pdfColorDepth)
+					switch(colorInfo._pdfColorDepth)
 					{
 						case PdfColorDepth.PdfMono:
 						case PdfColorDepth.PdfGray:						
@@ -238,7 +238,7 @@ namespace DRARITEC.ImageMan.Codecs
 					// copy the original before converting it.
 
 					tmpImage = null;
-					if(pDC._pdfPixelFormat==PixelFormat.Mono_2Bit)
+					if(colorInfo._pdfPixelFormat==PixelFormat.Mono_2Bit)
 						tmpImage = retVal.ConvertToBlackAndWhite(false, null, null);
 					// convert down to indexed color.  Fpdf_Renderpage for some reason doesn't
 					// like to give a palette even if you ask it to grayscale or mono scale
@@ -248,18 +248,18 @@ namespace DRARITEC.ImageMan.Codecs
 					// assume use of an apaccher
 					if( _password!=null && _password.Length>0)
 					{
-						if(pDC._pdfPixelFormat==PixelFormat.Color_16Bit)
+						if(colorInfo._pdfPixelFormat==PixelFormat.Color_16Bit)
 							tmpImage = retVal.ConvertMappedColorToMappedColor(16, false, null, null, null);
-						else if(pDC._pdfPixelFormat==PixelFormat.Gray4)						
+						else if(colorInfo._pdfPixelFormat==PixelFormat.Gray4)						
 							tmpImage = retVal.ConvertMappedColorToMappedColor(256, false, null, null, null); 
 					}
 					// else we already have a palette and its indexed.
 					else
 					{
-						if(pDC._pdfPixelFormat==PixelFormat.Color_16Bit)
-							tmpImage = retVal.ConvertMappedColorToMappedColor(16, false, pDC._palette, null, null);
-						else if(pDC._pdfPixelFormat==PixelFormat.Gray4)						
-							tmpImage = retVal.ConvertMappedColorToMappedColor(256, false, pDC._palette, null, null);
+						if(colorInfo._pdfPixelFormat==PixelFormat.Color_16Bit)
+							tmpImage = retVal.ConvertMappedColorToMappedColor(16, false, colorInfo._palette, null, null);
+						else if(colorInfo._pdfPixelFormat==PixelFormat.Gray4)						
+							tmpImage = retVal.ConvertMappedColorToMappedColor(256, false, colorInfo._palette, null, null);
 					}
                     
 					// Only one conversion can run for a given pixel format, so tmpImage holds at
@@ -475,14 +475,14 @@ namespace DRARITEC.ImageMan.Codecs
 					// GlobalAlloc with 0x42 returns a moveable, zero-filled block, so it has to be
 					// locked to get a pointer. UnLoadFPDF recovers the handle from that pointer
 					// with GlobalHandle.
-					pstatusp = (IntPtr)global::PInvoke.NativeMethods.GlobalLock(global::PInvoke.NativeMethods.GlobalAlloc(0x42,(uint)Marshal.SizeOf(load)));
-					Marshal.StructureToPtr(load,pstatusp,false);					
+					_loadBlock = (IntPtr)global::PInvoke.NativeMethods.GlobalLock(global::PInvoke.NativeMethods.GlobalAlloc(0x42,(uint)Marshal.SizeOf(load)));
+					Marshal.StructureToPtr(load,_loadBlock,false);					
 
 					// The ANSI copy of the password is needed only for the load call and is freed
 					// in the finally block.
 					IntPtr tmpPtr = Marshal.StringToHGlobalAnsi(_password);
 					cPassword = (byte*)tmpPtr.ToPointer();
-					_pdfHandle = (void*) global::PInvoke.NativeMethods.FPDF_LoadCustomDocument(pstatusp, cPassword);				
+					_pdfHandle = (void*) global::PInvoke.NativeMethods.FPDF_LoadCustomDocument(_loadBlock, cPassword);				
 					
 				}
 				catch (Exception e)
@@ -544,11 +544,11 @@ namespace DRARITEC.ImageMan.Codecs
 			_pdfHandle = (void*)IntPtr.Zero;
 			_loaded = false;
 
-            if (pstatusp != IntPtr.Zero)
+            if (_loadBlock != IntPtr.Zero)
 		    {
-                global::PInvoke.NativeMethods.GlobalUnlock(global::PInvoke.NativeMethods.GlobalHandle(pstatusp.ToPointer()));
-                global::PInvoke.NativeMethods.GlobalFree(global::PInvoke.NativeMethods.GlobalHandle(pstatusp.ToPointer()));
-			    pstatusp = IntPtr.Zero;
+                global::PInvoke.NativeMethods.GlobalUnlock(global::PInvoke.NativeMethods.GlobalHandle(_loadBlock.ToPointer()));
+                global::PInvoke.NativeMethods.GlobalFree(global::PInvoke.NativeMethods.GlobalHandle(_loadBlock.ToPointer()));
+			    _loadBlock = IntPtr.Zero;
 			}
 		}
 	    #endregion
@@ -558,7 +558,7 @@ namespace DRARITEC.ImageMan.Codecs
         /// long as the document may call back into LoadDataFromStream.
         /// </summary>
         private PDFLoadData load;
-        private IntPtr pstatusp;
+        private IntPtr _loadBlock;
 
         /// <summary>
         /// Called by the native library to read size bytes at an absolute offset into pBuf. A zero

@@ -48,10 +48,10 @@ namespace DRARITEC.ImageMan.Codecs
 			_stream.Position = oldPosition;
 			string text = Encoding.GetEncoding(28591).GetString(data);
 
-			_pDFColorInformation = null;
+			_pdfColorInformation = null;
 			if(text.IndexOf("ImageMan", StringComparison.Ordinal) < 0)
 				return;
-			_pDFColorInformation = new ArrayList();
+			_pdfColorInformation = new ArrayList();
 			// Each object's dictionary, up to its stream data.
 			foreach(Match obj in Regex.Matches(text, @"\bobj\b(.*?)\b(stream|endobj)\b", RegexOptions.Singleline))
 			{
@@ -86,7 +86,7 @@ namespace DRARITEC.ImageMan.Codecs
 					info._pdfColorDepth = PdfColorDepth.PdfRGBA;
 					info._pdfPixelFormat = PixelFormat.Color24;
 				}
-				_pDFColorInformation.Add(info);
+				_pdfColorInformation.Add(info);
 			}
 		}
 
