@@ -80,7 +80,7 @@ namespace DRARITEC.ImageMan.Codecs
 			retVal.ColorDepth = _colorDepth;
 			retVal.DPI = _dpi;
 			retVal.Password = _password;
-			return (ImDecoder) retVal;
+			return retVal;
 		}
 		#endregion
 		#region Stream
@@ -127,8 +127,6 @@ namespace DRARITEC.ImageMan.Codecs
 			// The caller's stream position is restored so that probing does not disturb a later
 			// read.
 			stream.Position = oldPosition;
-			// free up data
-			data = null;
 			return retVal;
 		}
 		#endregion
@@ -202,7 +200,7 @@ namespace DRARITEC.ImageMan.Codecs
 
 					// A memory DC is compatible with the screen when passed a null DC. The finally
 					// block deletes it even if rendering throws.
-					hDC = (void*)global::PInvoke.NativeMethods.CreateCompatibleDC((IntPtr)0);
+					hDC = (void*)global::PInvoke.NativeMethods.CreateCompatibleDC(IntPtr.Zero);
 
 					if(hDC!=null)
 					{
@@ -276,11 +274,9 @@ namespace DRARITEC.ImageMan.Codecs
 						tmpImage.Resolution = retVal.Resolution;
 
 						// cleanup original
-						IDisposable disp = (IDisposable)retVal;
 						// The unconverted image is disposed only after its metadata has been
 						// copied to the converted one.
-						if(disp!=null)
-							disp.Dispose();
+						retVal.Dispose();
 						
 						retVal = tmpImage;
 					}
@@ -312,7 +308,7 @@ namespace DRARITEC.ImageMan.Codecs
 					// requested to open it as.
 					retVal.Resolution = new Resolution(_dpi, _dpi, ResolutionUnits.ResolutionsInch);
 
-					hDC = (void*)global::PInvoke.NativeMethods.CreateCompatibleDC((IntPtr)0);
+					hDC = (void*)global::PInvoke.NativeMethods.CreateCompatibleDC(IntPtr.Zero);
 					if(hDC!=null)
 					{
 						void* dibSection;
@@ -451,10 +447,9 @@ namespace DRARITEC.ImageMan.Codecs
 		}
 		#endregion
 		#region Protected methods
-		[return: MarshalAs(UnmanagedType.U1)]
 		protected bool LoadFpdf()
 		{
-			byte* cPassword=(byte*)0;
+			byte* cPassword=null;
 			Exception ex=null;
 
 			// Work happens only when a stream is set and no document is open. Otherwise the
@@ -475,7 +470,7 @@ namespace DRARITEC.ImageMan.Codecs
 					// GlobalAlloc with 0x42 returns a moveable, zero-filled block, so it has to be
 					// locked to get a pointer. UnLoadFPDF recovers the handle from that pointer
 					// with GlobalHandle.
-					_loadBlock = (IntPtr)global::PInvoke.NativeMethods.GlobalLock(global::PInvoke.NativeMethods.GlobalAlloc(0x42,(uint)Marshal.SizeOf(load)));
+					_loadBlock = global::PInvoke.NativeMethods.GlobalLock(global::PInvoke.NativeMethods.GlobalAlloc(0x42,(uint)Marshal.SizeOf(load)));
 					Marshal.StructureToPtr(load,_loadBlock,false);					
 
 					// The ANSI copy of the password is needed only for the load call and is freed
@@ -492,7 +487,7 @@ namespace DRARITEC.ImageMan.Codecs
 				}
 				finally
 				{
-					if((byte*)cPassword!=(byte*)0)
+					if(cPassword!=null)
 					{
 						IntPtr tmp = new IntPtr(cPassword);
 						Marshal.FreeHGlobal(tmp);
@@ -511,7 +506,6 @@ namespace DRARITEC.ImageMan.Codecs
 			return _loaded;
 		}
 
-		[return: MarshalAs(UnmanagedType.U1)]
 		protected bool LoadPage()
 		{
 			// Reopens only if the page index changed or no page is open, closing the old page
@@ -571,11 +565,10 @@ namespace DRARITEC.ImageMan.Codecs
             if (size > 0)
             {
                 // Seeking on every call is required because requests may come in any order.
-                _stream.Seek((long)position, SeekOrigin.Begin);
+                _stream.Seek(position, SeekOrigin.Begin);
                 buffer = new byte[(int)size];
                 int read = _stream.Read(buffer, 0, (int)size);
                 Marshal.Copy(buffer, 0, pBuf, (int)size);
-                buffer = null;
                 if (read < (int)size)
                     return (0);
             }
