@@ -242,8 +242,8 @@ namespace DRARITEC.ImageMan.Codecs
 					// like to give a palette even if you ask it to grayscale or mono scale
 					// the bitmap.  So we are performing palettization ourselves.
 
-					// if the document is is password protected we should
-					// assume use of an apaccher
+					// if the document is password protected its palette can't be
+					// read from the file, so the colors come from the rendered image
 					if( _password!=null && _password.Length>0)
 					{
 						if(colorInfo._pdfPixelFormat==PixelFormat.Color_16Bit)
